@@ -3,7 +3,6 @@ namespace C1.Silverlight.PdfViewer
     using System;
     using System.ComponentModel;
     using System.Windows;
-    using System.Windows.Automation;
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
     using System.Windows.Input;

@@ -9,8 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using System.Windows.Resources;
-using System.Windows.Browser;
 namespace C1.Silverlight.PdfViewer
 {
     internal class PdfPageElement : Canvas
