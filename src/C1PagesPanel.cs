@@ -82,7 +82,7 @@ namespace C1.Silverlight.PdfViewer
 				sz.Height = Math.Max(sz.Height, child.DesiredSize.Height);
 			}
 
-			this.ActualColumns = rows;
+			this.ActualColumns = Math.Max(rows, cols);
 
 			return new Size(Math.Max(width, sz.Width), height + sz.Height);
 		}

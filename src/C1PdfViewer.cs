@@ -127,10 +127,10 @@ namespace C1.Silverlight.PdfViewer
             set { SetValue(ViewModeProperty, value); }
         }
 
-        /// <summary>PDF pages don't flow: always false.</summary>
+        /// <summary>PDF pages don't flow: false once a document is loaded, true while there is none.</summary>
         public bool IsFlowing
         {
-            get { return false; }
+            get { return _source == null; }
         }
 
         /// <summary>The 1-based number of the page at the top of the viewport.</summary>
@@ -194,6 +194,7 @@ namespace C1.Silverlight.PdfViewer
         public void LoadDocument(Stream stream)
         {
             var source = new PdfDocumentSource(stream);
+            bool wasFlowing = IsFlowing;
             if (_source != null)
             {
                 _source.RequestNavigate -= OnSourceRequestNavigate;
@@ -212,6 +213,8 @@ namespace C1.Silverlight.PdfViewer
             FindNumber = 0;
             FindCount = CountOccurrences(FindText);
             ApplyViewMode();
+            if (wasFlowing && IsFlowingChanged != null)
+                IsFlowingChanged(this, new PropertyChangedEventArgs<bool> { OldValue = true, NewValue = false });
         }
 
         public void SaveDocument(Stream stream)

@@ -50,13 +50,13 @@ namespace C1.Silverlight.PdfViewer.Common
         }
 
         /// <summary>
-        /// Brings the top of the page (1-based, kept within the document) to the top of the viewport,
-        /// now if the pages are laid out, else after the next layout pass.
+        /// Brings the top of the page (1-based, kept within the document) to the top of the viewport
+        /// after the next layout pass, when the pages' places are known.
         /// </summary>
         internal void GoToPage(int pageNumber)
         {
             _pendingPage = Math.Max(1, Math.Min(pageNumber, PageCount));
-            ShowPendingPage();
+            ScrollPresenter.InvalidateArrange();
         }
 
         void ShowPendingPage()

@@ -44,7 +44,7 @@ namespace C1.Silverlight.PdfViewer
 
         public int PageIndex { get; private set; }
 
-        // Looks the name up in the /Names arrays of the document's objects.
+        // Looks the name up in the /Names arrays of the document's objects and of the catalog's /Dests.
         static object FindNamedDestination(List<PdfPage> pages, string name)
         {
             if (pages.Count == 0)
@@ -53,7 +53,12 @@ namespace C1.Silverlight.PdfViewer
             }
             foreach (var obj in pages[0].Parser.Objects.Values)
             {
-                var names = obj.Dictionary == null ? null : PdfObject.AsList(obj.GetValue("/Names"));
+                var value = Get(obj.Dictionary, "/Names");
+                if (value is Dictionary<string, object>)
+                {
+                    value = Get(Get(value, "/Dests"), "/Names");
+                }
+                var names = value as List<object>;
                 for (int i = 0; names != null && i + 1 < names.Count; i += 2)
                 {
                     var key = names[i] as byte[];
@@ -66,6 +71,13 @@ namespace C1.Silverlight.PdfViewer
                 }
             }
             return null;
+        }
+
+        static object Get(object dict, string key)
+        {
+            var d = PdfObject.AsDict(dict);
+            object value;
+            return d != null && d.TryGetValue(key, out value) ? PdfObject.Dereference(value) : null;
         }
     }
 }

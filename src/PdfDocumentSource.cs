@@ -185,7 +185,6 @@ namespace C1.Silverlight.PdfViewer
                             if (textBlockEntry.Key.TransformToVisual(ScrollPresenter).Transform(new Point()).Y >= 0)
                                 return startIndex + textBlockEntry.Value;
                         }
-                        return startIndex + pageWrapper.Page.PageText.Length;
                     }
                     startIndex += pageWrapper.Page.PageText.Length;
                 }

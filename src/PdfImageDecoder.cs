@@ -199,7 +199,7 @@ namespace C1.Silverlight.PdfViewer
         static ImageSource GetImageIndexed(Dictionary<string, object> colorSpaceDict, PdfObject obj, int width, int height, byte[] data)
         {
             var tmp = obj.GetValue("/ColorSpace") ?? obj.GetValue("/CS");
-            if (tmp is string) colorSpaceDict.TryGetValue(tmp as string, out tmp);
+            if (tmp is string && colorSpaceDict != null) colorSpaceDict.TryGetValue(tmp as string, out tmp);
             var colorSpace = PdfObject.AsList(tmp);
 
             int bpc = 8;

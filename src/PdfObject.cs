@@ -684,7 +684,7 @@ namespace C1.Silverlight.PdfViewer
                 }
             }
 
-            if (pred <= 10)
+            if (pred < 10)
             {
                 return data;
             }

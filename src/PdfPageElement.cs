@@ -95,7 +95,7 @@ namespace C1.Silverlight.PdfViewer
 
         public bool IsEmpty
         {
-            get { return _binReader == null || _binReader.BaseStream == null || _binReader.BaseStream.Length == 0; }
+            get { return _binReader == null || _binReader.BaseStream == null; }
         }
 
         /// <summary>

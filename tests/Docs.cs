@@ -45,11 +45,12 @@ namespace C1.Silverlight.PdfViewer.Tests
     /// <summary>The stand-in plug-in with a viewer as its root visual.</summary>
     internal class Host
     {
-        public readonly C1PdfViewer Viewer = new C1PdfViewer();
+        public readonly C1PdfViewer Viewer;
 
         public Host(double width = 800, double height = 600, UIElement root = null)
         {
             PluginHost.Start(width, height);
+            Viewer = new C1PdfViewer();
             Application.Current.RootVisual = root ?? Viewer;
         }
 

@@ -15,11 +15,11 @@ namespace System.Windows
         public static readonly List<UIElement> PrintedPages = new List<UIElement>();
         public static string PrintedDocumentName;
 
-        // Starts a new plug-in instance with an empty dispatcher queue and the given window size.
+        // Starts a new plug-in instance with an empty dispatcher queue, nothing focused and the given window size.
         public static Application Start(double width, double height)
         {
-            LayoutManager.LayoutUpdated.Clear();
             Threading.Dispatcher.Main.Queue.Clear();
+            FocusManager.SetFocus(null);
             Keyboard.Modifiers = ModifierKeys.None;
             var app = new Application();
             Resize(width, height);
