@@ -81,8 +81,6 @@ namespace System.Windows
 
         public Dispatcher Dispatcher { get { return Dispatcher.Main; } }
 
-        public bool CheckAccess() { return true; }
-
         public object GetValue(DependencyProperty dp)
         {
             object v;
@@ -176,8 +174,6 @@ namespace System.Windows
         }
         public double Width { get; set; }
         public double Height { get; set; }
-        public static Size Empty { get { return new Size { Width = double.NegativeInfinity, Height = double.NegativeInfinity }; } }
-        public bool IsEmpty { get { return Width < 0; } }
         public static bool operator ==(Size a, Size b) { return a.Width == b.Width && a.Height == b.Height; }
         public static bool operator !=(Size a, Size b) { return !(a == b); }
         public override bool Equals(object o) { return o is Size && (Size)o == this; }
@@ -204,7 +200,6 @@ namespace System.Windows
         public double Top { get { return Y; } }
         public double Right { get { return IsEmpty ? double.NegativeInfinity : X + Width; } }
         public double Bottom { get { return IsEmpty ? double.NegativeInfinity : Y + Height; } }
-        public bool Contains(Point p) { return !IsEmpty && p.X >= X && p.X <= Right && p.Y >= Y && p.Y <= Bottom; }
 
         public void Intersect(Rect rect)
         {
@@ -216,16 +211,6 @@ namespace System.Windows
             double l = Math.Max(X, rect.X), t = Math.Max(Y, rect.Y);
             Width = Math.Min(Right, rect.Right) - l;
             Height = Math.Min(Bottom, rect.Bottom) - t;
-            X = l; Y = t;
-        }
-
-        public void Union(Rect rect)
-        {
-            if (IsEmpty) { this = rect; return; }
-            if (rect.IsEmpty) return;
-            double l = Math.Min(X, rect.X), t = Math.Min(Y, rect.Y);
-            Width = Math.Max(Right, rect.Right) - l;
-            Height = Math.Max(Bottom, rect.Bottom) - t;
             X = l; Y = t;
         }
 
@@ -248,7 +233,6 @@ namespace System.Windows
 
     public static class FontWeights
     {
-        public static FontWeight Normal { get { return new FontWeight { Weight = 400 }; } }
         public static FontWeight SemiBold { get { return new FontWeight { Weight = 600 }; } }
         public static FontWeight Bold { get { return new FontWeight { Weight = 700 }; } }
     }
@@ -284,7 +268,6 @@ namespace System.Windows
         static string _text = "";
         public static void SetText(string text) { _text = text ?? ""; }
         public static string GetText() { return _text; }
-        public static bool ContainsText() { return _text.Length > 0; }
     }
 
     public class Application
@@ -341,7 +324,6 @@ namespace System.Windows.Threading
 
         public void BeginInvoke(Action a) { Queue.Enqueue(a); }
 
-        public bool CheckAccess() { return true; }
     }
 }
 

@@ -26,8 +26,6 @@ namespace System.Windows.Data
         public PropertyPath Path { get; set; }
         public object Source { get; set; }
         public string StringFormat { get; set; }
-        public IValueConverter Converter { get; set; }
-        public object ConverterParameter { get; set; }
     }
 
     public sealed class BindingExpression
@@ -64,8 +62,6 @@ namespace System.Windows.Data
                 var p = value.GetType().GetProperty(name);
                 value = p == null ? null : p.GetValue(value, null);
             }
-            if (_binding.Converter != null)
-                value = _binding.Converter.Convert(value, _dp.PropertyType, _binding.ConverterParameter, CultureInfo.InvariantCulture);
             if (_binding.StringFormat != null && value != null)
                 value = string.Format(CultureInfo.InvariantCulture, _binding.StringFormat, value);
             _target.SetLocal(_dp, Coerce(value, _dp.PropertyType));

@@ -87,7 +87,6 @@ namespace System.Windows
         public Brush OpacityMask { get; set; }
         public Geometry Clip { get; set; }
         public CacheMode CacheMode { get; set; }
-        public bool IsHitTestVisible { get; set; }
 
         public Transform RenderTransform { get; set; }
 
@@ -200,10 +199,8 @@ namespace System.Windows
         public event MouseEventHandler MouseLeave;
         public event MouseWheelEventHandler MouseWheel;
         public event KeyEventHandler KeyDown;
-        public event KeyEventHandler KeyUp;
         public event RoutedEventHandler GotFocus;
         public event RoutedEventHandler LostFocus;
-        public event TextCompositionEventHandler TextInput;
 
         internal Delegate Handlers(string name)
         {
@@ -216,10 +213,8 @@ namespace System.Windows
                 case "MouseLeave": return MouseLeave;
                 case "MouseWheel": return MouseWheel;
                 case "KeyDown": return KeyDown;
-                case "KeyUp": return KeyUp;
                 case "GotFocus": return GotFocus;
                 case "LostFocus": return LostFocus;
-                case "TextInput": return TextInput;
             }
             return null;
         }
@@ -352,7 +347,6 @@ namespace System.Windows.Controls
     {
         protected Panel() { Children = new UIElementCollection(this); }
         public UIElementCollection Children { get; private set; }
-        public Brush Background { get; set; }
         internal override IEnumerable<UIElement> VisualChildren { get { return Children; } }
     }
 
@@ -368,9 +362,7 @@ namespace System.Windows.Controls
         }
 
         public static double GetLeft(UIElement e) { return Convert.ToDouble(e.GetValue(LeftProperty)); }
-        public static void SetLeft(UIElement e, double v) { e.SetValue(LeftProperty, v); }
         public static double GetTop(UIElement e) { return Convert.ToDouble(e.GetValue(TopProperty)); }
-        public static void SetTop(UIElement e, double v) { e.SetValue(TopProperty, v); }
 
         protected override Size MeasureOverride(Size availableSize)
         {
@@ -628,7 +620,6 @@ namespace System.Windows.Controls
         public string Text { get { return (string)GetValue(TextProperty) ?? ""; } set { SetValue(TextProperty, value); } }
         public event TextChangedEventHandler TextChanged;
         public void SelectAll() { _allSelected = true; }
-        public string SelectedText { get { return _allSelected ? Text : ""; } }
 
         protected override void OnTextInput(TextCompositionEventArgs e)
         {
@@ -643,7 +634,6 @@ namespace System.Windows.Controls
         public Stretch Stretch { get; set; }
     }
 
-    public abstract class ControlTemplateBase { }
 }
 
 namespace System.Windows.Controls.Primitives
@@ -707,7 +697,6 @@ namespace System.Windows.Shapes
         public PenLineCap StrokeEndLineCap { get; set; }
         public PenLineJoin StrokeLineJoin { get; set; }
         public double StrokeMiterLimit { get; set; }
-        public Stretch Stretch { get; set; }
     }
 
     public sealed class Path : Shape

@@ -26,7 +26,6 @@ namespace System.Windows.Input
     public class KeyEventArgs : RoutedEventArgs
     {
         public Key Key { get; internal set; }
-        public int PlatformKeyCode { get; internal set; }
         public bool Handled { get; set; }
     }
 
@@ -63,16 +62,12 @@ namespace System.Windows.Input
 
     public static class Cursors
     {
-        public static readonly Cursor Arrow = new Cursor();
         public static readonly Cursor Hand = new Cursor();
-        public static readonly Cursor IBeam = new Cursor();
     }
 
     public static class FocusManager
     {
         static System.Windows.Controls.Control _focused;
-
-        public static object GetFocusedElement() { return _focused; }
 
         internal static void SetFocus(System.Windows.Controls.Control c)
         {

@@ -21,7 +21,6 @@ namespace System.Windows.Media
         public double OffsetX { get; set; }
         public double OffsetY { get; set; }
         public static Matrix Identity { get { return new Matrix(); } }
-        public bool IsIdentity { get { return this == Identity; } }
 
         public Point Transform(Point p)
         {
@@ -58,8 +57,6 @@ namespace System.Windows.Media
         internal abstract Matrix Value { get; }
 
         public Point Transform(Point point) { return Value.Transform(point); }
-
-        public bool TryTransform(Point inPoint, out Point outPoint) { outPoint = Transform(inPoint); return true; }
 
         public Rect TransformBounds(Rect rect)
         {
@@ -163,14 +160,10 @@ namespace System.Windows.Media
         public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
         public static Color White { get { return Color.FromArgb(255, 255, 255, 255); } }
         public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
-        public static Color Blue { get { return Color.FromArgb(255, 0, 0, 255); } }
-        public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
     }
 
     public abstract class Brush : DependencyObject
     {
-        protected Brush() { Opacity = 1; }
-        public double Opacity { get; set; }
     }
 
     public sealed class SolidColorBrush : Brush
@@ -218,7 +211,6 @@ namespace System.Windows.Media
 
     public abstract class Geometry : DependencyObject
     {
-        public Transform Transform { get; set; }
     }
 
     public sealed class RectangleGeometry : Geometry
@@ -240,7 +232,6 @@ namespace System.Windows.Media
         public PathFigure() { Segments = new PathSegmentCollection(); }
         public Point StartPoint { get; set; }
         public PathSegmentCollection Segments { get; set; }
-        public bool IsClosed { get; set; }
         public bool IsFilled { get; set; }
     }
 
@@ -290,7 +281,6 @@ namespace System.Windows.Media.Imaging
             Pixels = new int[checked(pixelWidth * pixelHeight)];
         }
         public int[] Pixels { get; private set; }
-        public void Invalidate() { }
     }
 }
 
@@ -298,7 +288,5 @@ namespace System.Windows.Media.Animation
 {
     public sealed class Storyboard : DependencyObject
     {
-        public void Begin() { }
-        public void Stop() { }
     }
 }

@@ -93,7 +93,6 @@ namespace System.Windows
             target.Focus();
             var args = new TextCompositionEventArgs { Text = text };
             target.RaiseOnTextInput(args);
-            LayoutManager.Invoke(target.Handlers("TextInput"), target, args);
         }
 
         public static void Focus(Control target) { target.Focus(); }
