@@ -13,10 +13,10 @@ namespace C1.Silverlight.PdfViewer
 
 		public static ImageSource GetImage(Dictionary<string, object> colorSpaceDict, PdfObject obj)
         {
-            byte[] data = obj.GetStreamData();
-            var ms = new MemoryStream(data);
 			try
 			{
+	            byte[] data = obj.GetStreamData();
+	            var ms = new MemoryStream(data);
 				// Exclude images encoded in non-standard way
 				bool imgOk = true;
 				string filter = obj.GetString("/Filter");

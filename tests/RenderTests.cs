@@ -128,13 +128,15 @@ namespace C1.Silverlight.PdfViewer.Tests
         public void JpegKeepsItsBytesAndBrokenImageShowsPlaceholder()
         {
             var jpeg = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
-            var e = Render(Page("/Im1 Do /Im2 Do", "/XObject << /Im1 1 0 R /Im2 2 0 R >>", "", null,
+            var e = Render(Page("/Im1 Do /Im2 Do /Im3 Do", "/XObject << /Im1 1 0 R /Im2 2 0 R /Im3 3 0 R >>", "", null,
                 ("<< /Subtype /Image /Width 2 /Height 1 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode >>", jpeg),
-                ("<< /Subtype /Image /Width 2 /ColorSpace /DeviceRGB /BitsPerComponent 8 >>", new byte[6])));
+                ("<< /Subtype /Image /Width 2 /ColorSpace /DeviceRGB /BitsPerComponent 8 >>", new byte[6]),
+                ("<< /Subtype /Image /Width 2 /Height 1 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode >>", new byte[] { 0x78, 0x9C, 0x07, 0, 0 })));
             var img = e.Children.OfType<Image>().ToList();
             Assert.Equal(jpeg, PluginHost.GetSourceBytes(Assert.IsType<BitmapImage>(img[0].Source)));
             Assert.NotNull(PdfImageDecoder.ImageNotAvailable);
             Assert.Same(PdfImageDecoder.ImageNotAvailable, img[1].Source);
+            Assert.Same(PdfImageDecoder.ImageNotAvailable, img[2].Source);
         }
 
         [Theory]
