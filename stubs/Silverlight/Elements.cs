@@ -209,8 +209,6 @@ namespace System.Windows
                 case "MouseLeftButtonDown": return MouseLeftButtonDown;
                 case "MouseLeftButtonUp": return MouseLeftButtonUp;
                 case "MouseMove": return MouseMove;
-                case "MouseEnter": return MouseEnter;
-                case "MouseLeave": return MouseLeave;
                 case "MouseWheel": return MouseWheel;
                 case "KeyDown": return KeyDown;
                 case "GotFocus": return GotFocus;
