@@ -15,8 +15,8 @@ namespace C1.Silverlight.PdfViewer
         {
 			try
 			{
-	            byte[] data = obj.GetStreamData();
-	            var ms = new MemoryStream(data);
+				byte[] data = obj.GetStreamData();
+				var ms = new MemoryStream(data);
 				// Exclude images encoded in non-standard way
 				bool imgOk = true;
 				string filter = obj.GetString("/Filter");
