@@ -118,7 +118,6 @@ namespace C1.Silverlight.PdfViewer.Common
 
         internal virtual void ContinueLayout()
         {
-            InvalidateMeasure();
         }
 
         internal abstract void OnPageTemplateChanged(DataTemplate old);

@@ -12,23 +12,17 @@ namespace C1.Silverlight.PdfViewer
         public NavigateLinkEventArgs(Dictionary<string, object> annot, List<PdfPage> pages)
         {
             PageIndex = -1;
-            object dest;
-            annot.TryGetValue("/Dest", out dest);
-            var action = PdfObject.AsDict(annot.ContainsKey("/A") ? annot["/A"] : null);
+            var dest = Get(annot, "/Dest");
+            var action = PdfObject.AsDict(Get(annot, "/A"));
             if (action != null)
             {
-                object uri;
-                if (action.TryGetValue("/URI", out uri))
+                var uri = Get(action, "/URI");
+                if (uri != null)
                 {
-                    uri = PdfObject.Dereference(uri);
                     Uri = PdfParser.UnquoteString(uri is byte[] ? PdfEncoding.GetString((byte[])uri) : uri as string);
                 }
-                if (dest == null)
-                {
-                    action.TryGetValue("/D", out dest);
-                }
+                dest = dest ?? Get(action, "/D");
             }
-            dest = PdfObject.Dereference(dest);
             if (dest is byte[] || dest is string)
             {
                 dest = FindNamedDestination(pages, dest is byte[] ? PdfEncoding.GetString((byte[])dest) : PdfParser.UnquoteString((string)dest));

@@ -10,9 +10,7 @@ namespace System.Windows.Input
         // The position relative to the given element (null: the root visual).
         public Point GetPosition(UIElement relativeTo)
         {
-            if (relativeTo == null) return RootPosition;
-            UIElement top;
-            return relativeTo.ToTop(out top).Invert().Transform(RootPosition);
+            return relativeTo == null ? RootPosition : relativeTo.TransformToVisual(null).Inverse.Transform(RootPosition);
         }
     }
 
