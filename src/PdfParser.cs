@@ -214,6 +214,7 @@ namespace C1.Silverlight.PdfViewer
                         break;
                     }
                 }
+                return GetToken(br);
             }
 
             // return token up to next change
