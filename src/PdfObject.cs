@@ -271,6 +271,7 @@ namespace C1.Silverlight.PdfViewer
 
                     Array.Copy(hash, 0, key, 0, key.Length);
 
+                    bytes = (byte[])bytes.Clone();
                     RC4(ref bytes, key);
                 }
             }
