@@ -24,6 +24,7 @@ namespace C1.Silverlight.PdfViewer
         List<PdfObject> _activeForms = new List<PdfObject>();
         TextBlock _textBlock;
         int _textIndex;
+        bool _annotationsLoaded;
         static string[] _ligatures = new string[]
         {
             "ff","fi","fj","fl","fr","ft","fy","tf","ti","tj","tl","tr","tt","ty","Fi","Ff"
@@ -114,6 +115,11 @@ namespace C1.Silverlight.PdfViewer
 
         public void LoadAnnotations()
         {
+            if (_annotationsLoaded)
+            {
+                return;
+            }
+            _annotationsLoaded = true;
             var annots = PdfObject.Dereference(_page.PdfObject.GetValue("/Annots")) as List<object>;
             if (annots != null)
             {
