@@ -53,6 +53,15 @@ namespace C1.Silverlight.PdfViewer.Tests
             Assert.Equal(new[] { kind == "update" ? "New " : "Old ", "Two " }, Parse(pdf).Pages.Select(p => p.PageText));
         }
 
+        [Fact]
+        public void CommentsFollowedByWhiteSpaceAreSkipped()
+        {
+            var w = new PdfWriter { Trailer = "% generated document -- digest (1)\n\n/Info 1 0 R" };
+            w.Add("<< /Title (Commented) >>");
+            var pdf = Docs.Pages(new[] { Docs.Text("One"), Docs.Text("Two") }, new[] { "% 1\n   /Rotate 0", "% 2\n   % 3\n " }, w: w);
+            Assert.Equal(new[] { "One ", "Two " }, Parse(pdf).Pages.Select(p => p.PageText));
+        }
+
         [Theory]
         [InlineData("", 612, 792, 0, 792)]
         [InlineData("/MediaBox [0 0 200 100]", 200, 100, 0, 100)]
@@ -126,7 +135,9 @@ namespace C1.Silverlight.PdfViewer.Tests
         {
             var w = new PdfWriter { Encrypt = new Encryption { Kind = kind } };
             var pdf = Docs.Pages(new[] { Docs.Text("Secret text") }, w: w);
-            Assert.Equal("Secret text ", Parse(pdf).Pages[0].PageText);
+            var page = Parse(pdf).Pages[0];
+            Assert.Equal("Secret text ", page.PageText);
+            Assert.Equal("Secret text", string.Concat(Render(page).Children.OfType<TextBlock>().Select(t => t.Text)));
         }
 
         const string CMap = "/CIDInit /ProcSet findresource begin\nbegincmap\n1 begincodespacerange\n<00> <FF>\nendcodespacerange\n"

@@ -157,6 +157,29 @@ namespace C1.Silverlight.PdfViewer.Tests
         }
 
         [Fact]
+        public void ClicksDragAndFindAddAPagesLinksAndWidgetsOnce()
+        {
+            var w = new PdfWriter();
+            w.AddStream("<< /Subtype /Form /BBox [0 0 100 50] /Resources << /Font << /F1 4 0 R >> >> >>", "BT /F1 12 Tf 2 20 Td (Field value) Tj ET");
+            var host = new Host();
+            int added = 0;
+            host.Viewer.TextBlockAdded += (s, e) => added += e.TextBlock.Text == "Field value" ? 1 : 0;
+            host.Load(Docs.Pages(new[] { Docs.Text("Apple one") }, new[] { "/Annots [<< /Subtype /Link /Rect [72 600 172 620] /A << /S /URI /URI (http://x.org/) >> >> "
+                + "<< /Subtype /Widget /Rect [300 100 400 150] /AP << /N 1 0 R >> >>]" }, w: w));
+            var page = host.LoadedPages[0];
+            Click(page, At(2));
+            Click(page, At(5));
+            PluginHost.MouseDown(page, At(1));
+            PluginHost.MouseMove(page, At(6));
+            PluginHost.MouseUp(page, At(6));
+            host.Viewer.FindText = "apple";
+            host.Viewer.FindNext();
+            Assert.Single(page.Children.OfType<Rectangle>(), r => r.Fill != Source(host).SelectionBackground);
+            Assert.Single(PluginHost.Descendants(page).OfType<TextBlock>(), t => t.Text == "Field value");
+            Assert.Equal(1, added);
+        }
+
+        [Fact]
         public void BookmarksGiveTheOutlineAndGoToPageFollowsThem()
         {
             var w = new PdfWriter();
