@@ -137,7 +137,7 @@ namespace C1.Silverlight.PdfViewer.Tests
             var pdf = Docs.Pages(new[] { Docs.Text("Secret text") }, w: w);
             var page = Parse(pdf).Pages[0];
             Assert.Equal("Secret text ", page.PageText);
-            Assert.Equal("Secret text", string.Concat(Render(page).Children.OfType<TextBlock>().Select(t => t.Text)));
+            Assert.Equal("Secret text", Host.TextOf(Render(page)));
         }
 
         const string CMap = "/CIDInit /ProcSet findresource begin\nbegincmap\n1 begincodespacerange\n<00> <FF>\nendcodespacerange\n"
@@ -157,7 +157,7 @@ namespace C1.Silverlight.PdfViewer.Tests
                 new[] { "<< /Type /Encoding /BaseEncoding /WinAnsiEncoding /Differences [65 /eacute /C67 /afii10017] >>", "<< /Type /Font " + font + " >>" },
                 ("<<>>", Latin1(CMap)));
             Assert.Equal(expected + " ", page.PageText);
-            Assert.Equal(expected, string.Concat(Render(page).Children.OfType<TextBlock>().Select(t => t.Text)));
+            Assert.Equal(expected, Host.TextOf(Render(page)));
         }
 
         [Fact]
