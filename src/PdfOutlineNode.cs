@@ -109,7 +109,7 @@ namespace C1.Silverlight.PdfViewer
                         {
                             var d = list[i + 1] as PdfObject;
 
-                            var ds = d == null ? null : d.GetValue("/D") as List<object>;
+                            var ds = d == null ? list[i + 1] as List<object> : d.GetValue("/D") as List<object>;
                             if (ds != null && ds.Count > 0)
                             {
                                 return GetPage(ds[0] as PdfObject);

@@ -163,19 +163,20 @@ namespace C1.Silverlight.PdfViewer.Tests
         [Fact]
         public void OutlineGivesTitlesChildrenAndTargetPages()
         {
-            // objects 1-7 below; then catalog 8, pages 9, font 10, content 11, page 12, content 13, page 14
+            // objects 1-8 below; then catalog 9, pages 10, font 11, content 12, page 13, content 14, page 15
             var w = new PdfWriter();
-            w.Add("<< /Type /Outlines /First 2 0 R /Last 4 0 R >>");
-            w.Add("<< /Title (Intro) /Parent 1 0 R /Next 4 0 R /First 3 0 R /Last 3 0 R /Dest [12 0 R /Fit] >>");
+            w.Add("<< /Type /Outlines /First 2 0 R /Last 8 0 R >>");
+            w.Add("<< /Title (Intro) /Parent 1 0 R /Next 4 0 R /First 3 0 R /Last 3 0 R /Dest [13 0 R /Fit] >>");
             w.Add("<< /Title (Detail) /Parent 2 0 R /A 5 0 R >>");
-            w.Add("<< /Title (Named) /Parent 1 0 R /Prev 2 0 R /Dest (two) >>");
-            w.Add("<< /S /GoTo /D [14 0 R /XYZ 0 0 0] >>");
-            w.Add("<< /Names [(one) 7 0 R (two) 7 0 R] >>");
-            w.Add("<< /D [14 0 R /Fit] >>");
+            w.Add("<< /Title (Named) /Parent 1 0 R /Prev 2 0 R /Next 8 0 R /Dest (two) >>");
+            w.Add("<< /S /GoTo /D [15 0 R /XYZ 0 0 0] >>");
+            w.Add("<< /Names [(one) 7 0 R (two) 7 0 R (three) [13 0 R /Fit]] >>");
+            w.Add("<< /D [15 0 R /Fit] >>");
+            w.Add("<< /Title (Array) /Parent 1 0 R /Prev 4 0 R /Dest (three) >>");
             var p = Parse(Docs.Pages(new[] { "", "" }, null, "/Outlines 1 0 R /Names << /Dests 6 0 R >>", w));
             var marks = p.Outline.Select(n => new Bookmark { Node = n }).ToList();
-            Assert.Equal(new[] { "Intro", "Named" }, marks.Select(b => b.Title));
-            Assert.Equal(new[] { 1, 2 }, marks.Select(b => b.Page));
+            Assert.Equal(new[] { "Intro", "Named", "Array" }, marks.Select(b => b.Title));
+            Assert.Equal(new[] { 1, 2, 1 }, marks.Select(b => b.Page));
             var child = Assert.Single(marks[0].Children);
             Assert.Equal("Detail", child.Title);
             Assert.Equal(2, child.Page);
