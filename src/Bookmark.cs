@@ -35,13 +35,13 @@ namespace C1.Silverlight.PdfViewer
 		}
 
 		/// <summary>
-		/// Gets the target page number of this entry (1-based value).
+		/// Gets the target page number of this entry (1-based value), or 0 if it has no target page.
 		/// </summary>
 		public int Page
 		{
 			get
 			{
-				return Node.TargetPage.PageIndex + 1;
+				return Node.TargetPage == null ? 0 : Node.TargetPage.PageIndex + 1;
 			}
 		}
 	}

@@ -272,11 +272,11 @@ namespace C1.Silverlight.PdfViewer
         private void UpdateZoomCombo()
         {
             if (Viewer == null || _elementZoom == null) return;
-            if (Viewer.IsFlowing && _elementZoom.Items.Contains(ViewMode.FitWidth))
+            if (Viewer.IsFlowing && (_elementZoom.Items.Count == 0 || _elementZoom.Items.Contains(ViewMode.FitWidth)))
             {
                 _elementZoom.ItemsSource = FixedZooms.Cast<object>();
             }
-            else if (!Viewer.IsFlowing && !_elementZoom.Items.Contains(ViewMode.FitWidth))
+            else if (!Viewer.IsFlowing && (!_elementZoom.Items.Contains(ViewMode.FitWidth) || _elementZoom.Items.Contains(ViewMode.TwoPages) != Viewer.PageCount > 1))
             {
                 var values = new List<object>();
                 values.Add(ViewMode.FitWidth);

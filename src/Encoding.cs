@@ -22,7 +22,5 @@ namespace C1.Silverlight.PdfViewer
         public static System.Text.Encoding Macintosh { get; }
 
         public static System.Text.Encoding BigEndianUnicode => System.Text.Encoding.BigEndianUnicode;
-
-        public static System.Text.Encoding UTF8 => System.Text.Encoding.UTF8;
     }
 }

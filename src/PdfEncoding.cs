@@ -407,7 +407,9 @@ namespace C1.Silverlight.PdfViewer
                     else if (encoding is Dictionary<string, object>)
                     {
                         // An inline dictionary contributes only its /Differences entry.
-                        differences = (encoding as Dictionary<string, object>)["/Differences"] as List<object>;
+                        object value;
+                        (encoding as Dictionary<string, object>).TryGetValue("/Differences", out value);
+                        differences = value as List<object>;
                     }
 
                     if (differences != null && differences.Count > 0)
@@ -568,7 +570,7 @@ namespace C1.Silverlight.PdfViewer
             // not applied afterwards.
             if (bytes.Length > 1 && bytes[0] == 0xFE && bytes[1] == 0xFF)
             {
-                text = Encoding.BigEndianUnicode.GetString(bytes, 0, bytes.Length).Trim('\0');
+                text = Encoding.BigEndianUnicode.GetString(bytes, 2, bytes.Length - 2).Trim('\0');
                 inEncoding = false;
             }
             else if (bytes.Length > 0 && bytes[0] == 0x00)
@@ -703,8 +705,8 @@ namespace C1.Silverlight.PdfViewer
         /// Parses a hex destination in groups of four digits into UTF-16 units and stores a copy
         /// for every code from first to second. After each stored code the last unit is
         /// incremented, so &lt;0020&gt; &lt;0022&gt; &lt;0041&gt; yields 0x20→0x41, 0x21→0x42 and
-        /// 0x22→0x43. Codes already in the map keep their earlier value and do not advance the
-        /// destination. An empty value stores nothing.
+        /// 0x22→0x43. Codes already in the map keep their earlier value, and the destination still
+        /// advances past them. An empty value stores nothing.
         /// </summary>
         private void AddToUnicodeMap(int first, int second, string value)
         {
@@ -725,8 +727,8 @@ namespace C1.Silverlight.PdfViewer
                         // ToArray makes a separate array for each code, so the increment below
                         // does not change entries already stored.
                         _toUnicode.Add(i, unicodeChars.ToArray());
-                        unicodeChars[unicodeChars.Count - 1]++;
                     }
+                    unicodeChars[unicodeChars.Count - 1]++;
                 }
             }
         }
@@ -756,7 +758,7 @@ namespace C1.Silverlight.PdfViewer
                 case "/UniGB-UTF16-H":
                 case "/UniKS-UTF16-H":
                 case "/UniJIS-UTF16-H":
-                    _encoding = Encoding.UTF8;
+                    _encoding = Encoding.BigEndianUnicode;
                     break;
 
                 case "/MacRomanEncoding":
@@ -775,7 +777,7 @@ namespace C1.Silverlight.PdfViewer
         {
             if (bytes.Length > 1 && bytes[0] == 0xFE && bytes[1] == 0xFF)
             {
-                return Encoding.BigEndianUnicode.GetString(bytes, 0, bytes.Length).Trim('\0');
+                return Encoding.BigEndianUnicode.GetString(bytes, 2, bytes.Length - 2).Trim('\0');
             }
 
             if (bytes.Length > 0 && bytes[0] == 0x00)

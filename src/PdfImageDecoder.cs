@@ -40,8 +40,8 @@ namespace C1.Silverlight.PdfViewer
 					int height = int.Parse(obj.GetString("/Height") ?? obj.GetString("/H"));
 
 					ImageSource res = GetImageRGB(obj, width, height, data);
-					res = res ?? GetImageMonochrome(obj, width, height, data);
 					res = res ?? GetImageIndexed(colorSpaceDict, obj, width, height, data);
+					res = res ?? GetImageMonochrome(obj, width, height, data);
 					res = res ?? GetImageDeviceGray(obj, width, height, new MemoryStream(data), false);
 					if (res != null)
 						return res;
@@ -316,6 +316,7 @@ namespace C1.Silverlight.PdfViewer
                         byte gray = (byte)(value >> (valueBits - bpc));
                         value ^= gray << (valueBits - bpc);
                         valueBits -= bpc;
+                        if (bpc < 8) gray = (byte)(gray * 255 / ((1 << bpc) - 1));
                         Color clr = mask ?
                             Color.FromArgb(gray, 255, 255, 255)
                             : Color.FromArgb(255, gray, gray, gray);

@@ -191,7 +191,7 @@ namespace C1.Silverlight.PdfViewer
                 return new byte[0];
             }
 
-            if (_parser._encrypt != null)
+            if (_parser._encrypt != null && GetString("/Type") != "/XRef")
             {
                 var md5 = new MD5Managed();
 
@@ -201,7 +201,7 @@ namespace C1.Silverlight.PdfViewer
                 int P = _parser._encrypt.GetInt("/P");
                 var O = (byte[])_parser._encrypt.GetValue("/O");
 
-                int Length = (V == 1) ? 40 : _parser._encrypt.GetInt("/Length");
+                int Length = (V == 1 || _parser._encrypt.GetValue("/Length") == null) ? 40 : _parser._encrypt.GetInt("/Length");
 
                 var padding = new byte[] { 0x28, 0xBF, 0x4E, 0x5E, 0x4E, 0x75, 0x8A, 0x41, 0x64, 0x00, 0x4E, 0x56, 0xFF, 0xFA, 0x01, 0x08, 0x2E, 0x2E, 0x00, 0xB6, 0xD0, 0x68, 0x3E, 0x80, 0x2F, 0x0C, 0xA9, 0xFE, 0x64, 0x53, 0x69, 0x7A };
 
@@ -221,12 +221,12 @@ namespace C1.Silverlight.PdfViewer
 
                 var hash = md5.Hash;
 
-                if (Length == 128)
+                if (_parser._encrypt.GetInt("/R") >= 3)
                 {
                     for (int i = 0; i < 50; i++)
                     {
                         md5.Initialize();
-                        hash = md5.ComputeHash(hash, 0, Math.Min(Length, hash.Length));
+                        hash = md5.ComputeHash(hash, 0, Math.Min(Length / 8, hash.Length));
                     }
                 }
 
@@ -285,10 +285,10 @@ namespace C1.Silverlight.PdfViewer
             }
             else
             {
-                var filters = GetValue("/Filter") as List<object>;
+                var filters = GetList("/Filter");
                 if (filters != null)
                 {
-                    var parms = decodeParms as List<object>;
+                    var parms = AsList(decodeParms);
                     if (parms == null)
                     {
                         for (int i = 0; i < filters.Count; i++)
@@ -550,7 +550,10 @@ namespace C1.Silverlight.PdfViewer
             catch (ArgumentNullException)
             {
             }
-            stream.Seek(offset, SeekOrigin.Begin);
+            finally
+            {
+                stream.Seek(offset, SeekOrigin.Begin);
+            }
         }
 
         internal class RC4Encryption
@@ -690,7 +693,7 @@ namespace C1.Silverlight.PdfViewer
                 return data;
             }
 
-            int bpp = (colors * bpc) / 8;
+            int bpp = (colors * bpc + 7) / 8;
             int size = checked((colors * columns * bpc + 7) / 8);
 
             byte[] currRow = new byte[size];

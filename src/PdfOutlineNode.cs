@@ -55,7 +55,7 @@ namespace C1.Silverlight.PdfViewer
                 var dest = PdfObject.GetValue("/Dest");
 
                 var list = dest as List<object>;
-                if (list != null && list[0] is PdfObject)
+                if (list != null && list.Count > 0 && list[0] is PdfObject)
                 {
                     return GetPage((PdfObject)list[0]);
                 }
@@ -64,14 +64,14 @@ namespace C1.Silverlight.PdfViewer
                     return GetPage(PdfEncoding.GetString((byte[])dest));
                 }
 
-                var act = PdfObject.GetValue("/A") as PdfObject;
+                var act = PdfObject.AsDict(PdfObject.GetValue("/A"));
                 if (act != null)
                 {
-                    dest = act.GetValue("/D");
+                    act.TryGetValue("/D", out dest);
                     list = dest as List<object>;
                     if (list != null && list.Count > 0)
                     {
-                        return GetPage((PdfObject)list[0]);
+                        return GetPage(list[0] as PdfObject);
                     }
                     else if (dest is byte[])
                     {

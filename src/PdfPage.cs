@@ -260,7 +260,13 @@ namespace C1.Silverlight.PdfViewer
                         case "/LZW":
                         case "/LZWDecode":
                             // Currently we do not support LZW, but we should not throw
-                            // an error but rather silently ignore this image
+                            // an error but rather silently ignore this image: its data is skipped up to the EI operator
+                            int beforeLast = -1, last = -1, next;
+                            while ((next = br.BaseStream.ReadByte()) >= 0 && !(beforeLast == 'E' && last == 'I' && char.IsWhiteSpace((char)next)))
+                            {
+                                beforeLast = last;
+                                last = next;
+                            }
                             return null;
                         case "/FlateDecode":
                         case "/Fl":
@@ -320,7 +326,7 @@ namespace C1.Silverlight.PdfViewer
             }
             else
             {
-                List<object> itemList = args as List<object>;
+                List<object> itemList = args as List<object> ?? new List<object> { args };
                 foreach (object item in itemList)
                 {
                     itemBytes = item as byte[];

@@ -206,7 +206,7 @@ namespace C1.Silverlight.PdfViewer
             double urx = Util.ParseDouble(rect[2]);
             double ury = Util.ParseDouble(rect[3]);
             var r = new Rectangle();
-            r.SetValue(Canvas.LeftProperty, llx);
+            r.SetValue(Canvas.LeftProperty, Math.Min(llx, urx));
             r.SetValue(Canvas.TopProperty, Math.Min(lly, ury));
             r.Width = Math.Abs(urx - llx);
             r.Height = Math.Abs(ury - lly);
@@ -523,7 +523,7 @@ namespace C1.Silverlight.PdfViewer
                     lineCap = PenLineCap.Round;
                     break;
                 case 2:
-                    lineCap = PenLineCap.Triangle;
+                    lineCap = PenLineCap.Square;
                     break;
             }
             _gState.StrokeLineCap = lineCap;
@@ -890,7 +890,7 @@ namespace C1.Silverlight.PdfViewer
             else if (_page.Parser.FastMode)
             {
                 var sb = new StringBuilder("(");
-                var arr = obj as List<object>;
+                var arr = obj as List<object> ?? new List<object> { obj };
                 foreach (var x in arr)
                 {
                     var barr = x as byte[];
@@ -911,7 +911,7 @@ namespace C1.Silverlight.PdfViewer
             else
             {
                 double n;
-                var arr = obj as List<object>;
+                var arr = obj as List<object> ?? new List<object> { obj };
                 foreach (var x in arr)
                 {
                     var barr = x as byte[];

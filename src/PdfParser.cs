@@ -47,6 +47,9 @@ namespace C1.Silverlight.PdfViewer
         {
             // clear everything
             _objects.Clear();
+            _catalog = null;
+            _encrypt = null;
+            _ID = null;
 
             // copy stream to memory stream
             _stream = new MemoryStream();
@@ -77,7 +80,7 @@ namespace C1.Silverlight.PdfViewer
 
             // should be a valid PDF file
             byte[] header = br.ReadBytes(8);
-            if (header[0] == 239 && header[1] == 187 && header[2] == 191)
+            if (header.Length > 2 && header[0] == 239 && header[1] == 187 && header[2] == 191)
             {
                 br.BaseStream.Position = 3;
                 header = br.ReadBytes(8);
@@ -209,7 +212,7 @@ namespace C1.Silverlight.PdfViewer
                         break;
                     }
                     char ch = ReadChar(br);
-                    if (ch == '\n')
+                    if (ch == '\n' || ch == '\r')
                     {
                         break;
                     }
@@ -318,13 +321,13 @@ namespace C1.Silverlight.PdfViewer
                         if (ch == ')') { ch = ')'; break; }
                         if (ch == '\\') { ch = '\\'; break; }
                         if (ch == '\r' || ch == '\n') { continue; } // ignore linefeeds in strings
-                        if (ch >= '0' && ch <= '9')
+                        if (ch >= '0' && ch <= '7')
                         {
                             int v = ch - '0';
                             for (int i = 0; i < 2; i++)
                             {
                                 int d = PeekChar(br);
-                                if (d < '0' || d > '9')
+                                if (d < '0' || d > '7')
                                     break;
                                 ch = ReadChar(br);
                                 v = v * 8 + (ch - '0');
@@ -354,9 +357,10 @@ namespace C1.Silverlight.PdfViewer
             while (ch > 0 && ch != '>')
             {
                 char c = ReadChar(br);
-                if (c != '\n')
+                if (!char.IsWhiteSpace(c))
                 {
                     string s = c.ToString();
+                    while (PeekChar(br) > 0 && char.IsWhiteSpace((char)PeekChar(br))) ReadChar(br);
                     ch = PeekChar(br);
                     s += (ch > 0 && ch != '>') ? ReadChar(br).ToString() : "0";
                     int v;
@@ -839,6 +843,9 @@ namespace C1.Silverlight.PdfViewer
                 arW[i] = int.Parse(ws[i].ToString());
 
             List<int> objStreamIDs = new List<int>();
+            // the encryption dictionary and the file ID, which the object streams' data need
+            _encrypt = xrefObject.GetValue("/Encrypt") as PdfObject ?? _encrypt;
+            _ID = xrefObject.GetList("/ID") ?? _ID;
             using (BinaryReader r = new BinaryReader(new MemoryStream(xrefObject.GetStreamData())))
             {
                 for (int i = 0; i < index.Count / 2; i++)

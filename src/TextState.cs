@@ -110,7 +110,7 @@ namespace C1.Silverlight.PdfViewer
             m.OffsetY = Tfs + Trise;
             if (IsVerticalEncoding())
             {
-                m.OffsetY = Offset * m.M22;
+                m.OffsetY += Offset * m.M22;
             }
             else
             {
@@ -233,6 +233,9 @@ namespace C1.Silverlight.PdfViewer
                     }
                 }
                 catch (IndexOutOfRangeException)
+                {
+                }
+                catch (ArgumentException)
                 {
                 }
                 return null;

@@ -100,11 +100,13 @@ namespace C1.Silverlight.PdfViewer.Tests
         [InlineData("/FlateDecode", 14)]
         [InlineData("/FlateDecode", 2)]
         [InlineData("/LZWDecode", 12)]
-        public void StreamFiltersDecode(string filter, int predictor)
+        [InlineData("/FlateDecode", 11, 1)]
+        public void StreamFiltersDecode(string filter, int predictor, int bpc = 8)
         {
-            byte[] d = predictor >= 10 ? PngPredict(Raw, 4, 3, 8, predictor - 10) : predictor == 2 ? TiffPredict(Raw, 4, 3) : Raw;
+            int colors = bpc == 8 ? 3 : 1, columns = 96 / (colors * bpc);
+            byte[] d = predictor >= 10 ? PngPredict(Raw, columns, colors, bpc, predictor - 10) : predictor == 2 ? TiffPredict(Raw, 4, 3) : Raw;
             d = filter == "/FlateDecode" ? Flate(d) : filter == "/LZWDecode" ? Lzw(d) : filter == "/ASCII85Decode" ? Ascii85(d) : Ascii85(Flate(d));
-            string parms = predictor == 0 ? "" : "/DecodeParms << /Predictor " + predictor + " /Colors 3 /Columns 4 >>";
+            string parms = predictor == 0 ? "" : "/DecodeParms << /Predictor " + predictor + " /Colors " + colors + " /Columns " + columns + " /BitsPerComponent " + bpc + " >>";
             var w = new PdfWriter();
             int id = w.AddStream("<< /Filter " + filter + " " + parms + " >>", d);
             Assert.Equal(Raw, Parse(Docs.Pages(new[] { "" }, w: w)).Objects[id].GetStreamData());
@@ -131,13 +133,18 @@ namespace C1.Silverlight.PdfViewer.Tests
         [InlineData(EncryptionKind.Rc4_40)]
         [InlineData(EncryptionKind.Rc4_128)]
         [InlineData(EncryptionKind.Aes128)]
-        public void EncryptedContentDecrypts(EncryptionKind kind)
+        [InlineData(EncryptionKind.Rc4_128, true)]
+        public void EncryptedContentDecrypts(EncryptionKind kind, bool xrefStream = false)
         {
             var w = new PdfWriter { Encrypt = new Encryption { Kind = kind } };
             var pdf = Docs.Pages(new[] { Docs.Text("Secret text") }, w: w);
-            var page = Parse(pdf).Pages[0];
+            var parser = Parse(xrefStream ? w.SaveWithXrefStream(1) : pdf);
+            var page = parser.Pages[0];
             Assert.Equal("Secret text ", page.PageText);
             Assert.Equal("Secret text", Host.TextOf(Render(page)));
+            // the same parser reads a plain document next
+            parser.Parse(new MemoryStream(Docs.Numbered(1)));
+            Assert.Equal("Page 1 ", parser.Pages[0].PageText);
         }
 
         const string CMap = "/CIDInit /ProcSet findresource begin\nbegincmap\n1 begincodespacerange\n<00> <FF>\nendcodespacerange\n"
@@ -151,6 +158,9 @@ namespace C1.Silverlight.PdfViewer.Tests
         [InlineData("/Subtype /Type1 /BaseFont /Helvetica /Encoding << /Differences [66 /eacute] >>", "(AB) Tj", "Aé")]
         [InlineData("/Subtype /TrueType /BaseFont /Arial /ToUnicode 1 0 R", "<0102030405> Tj", "Hij!☺")]
         [InlineData("/Subtype /Type0 /BaseFont /Arial /Encoding /Identity-H /ToUnicode 1 0 R", "[<0006> -250 <0107>] TJ", "Aé")]
+        [InlineData("/Subtype /Type0 /BaseFont /MSMincho /Encoding /UniJIS-UTF16-H", "<65E5 672C> Tj", "日本")]
+        [InlineData("/Subtype /Type1 /BaseFont /Helvetica /Encoding << /BaseEncoding /WinAnsiEncoding >>", "<43 61 66 E9> Tj", "Café")]
+        [InlineData("/Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding", "(A) Tj 5 Tj (B) Tj", "AB")]
         public void TextDecodesThroughFontEncoding(string font, string show, string expected)
         {
             var page = Page("BT /F1 12 Tf 72 720 Td " + show + " ET", "/Font << /F1 3 0 R >>", "",
@@ -163,20 +173,21 @@ namespace C1.Silverlight.PdfViewer.Tests
         [Fact]
         public void OutlineGivesTitlesChildrenAndTargetPages()
         {
-            // objects 1-8 below; then catalog 9, pages 10, font 11, content 12, page 13, content 14, page 15
+            // objects 1-9 below; then catalog 10, pages 11, font 12, content 13, page 14, content 15, page 16
             var w = new PdfWriter();
-            w.Add("<< /Type /Outlines /First 2 0 R /Last 8 0 R >>");
-            w.Add("<< /Title (Intro) /Parent 1 0 R /Next 4 0 R /First 3 0 R /Last 3 0 R /Dest [13 0 R /Fit] >>");
-            w.Add("<< /Title (Detail) /Parent 2 0 R /A 5 0 R >>");
+            w.Add("<< /Type /Outlines /First 2 0 R /Last 9 0 R >>");
+            w.Add("<< /Title (Intro) /Parent 1 0 R /Next 4 0 R /First 3 0 R /Last 3 0 R /Dest [14 0 R /Fit] >>");
+            w.Add("<< /Title (Detail) /Parent 2 0 R /A << /S /GoTo /D [16 0 R /XYZ 0 0 0] >> >>");
             w.Add("<< /Title (Named) /Parent 1 0 R /Prev 2 0 R /Next 8 0 R /Dest (two) >>");
-            w.Add("<< /S /GoTo /D [15 0 R /XYZ 0 0 0] >>");
-            w.Add("<< /Names [(one) 7 0 R (two) 7 0 R (three) [13 0 R /Fit]] >>");
-            w.Add("<< /D [15 0 R /Fit] >>");
-            w.Add("<< /Title (Array) /Parent 1 0 R /Prev 4 0 R /Dest (three) >>");
+            w.Add("<< /S /GoTo /D [1 /Fit] >>");
+            w.Add("<< /Names [(one) 7 0 R (two) 7 0 R (three) [14 0 R /Fit]] >>");
+            w.Add("<< /D [16 0 R /Fit] >>");
+            w.Add("<< /Title (Array) /Parent 1 0 R /Prev 4 0 R /Next 9 0 R /Dest (three) >>");
+            w.Add("<< /Title (Number) /Parent 1 0 R /Prev 8 0 R /A 5 0 R >>");
             var p = Parse(Docs.Pages(new[] { "", "" }, null, "/Outlines 1 0 R /Names << /Dests 6 0 R >>", w));
             var marks = p.Outline.Select(n => new Bookmark { Node = n }).ToList();
-            Assert.Equal(new[] { "Intro", "Named", "Array" }, marks.Select(b => b.Title));
-            Assert.Equal(new[] { 1, 2, 1 }, marks.Select(b => b.Page));
+            Assert.Equal(new[] { "Intro", "Named", "Array", "Number" }, marks.Select(b => b.Title));
+            Assert.Equal(new[] { 1, 2, 1, 0 }, marks.Select(b => b.Page));
             var child = Assert.Single(marks[0].Children);
             Assert.Equal("Detail", child.Title);
             Assert.Equal(2, child.Page);

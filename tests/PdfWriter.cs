@@ -37,7 +37,7 @@ public class PdfWriter
     /// <summary>Extra trailer entries, e.g. "/Info 5 0 R".</summary>
     public string Trailer = "";
 
-    /// <summary>Encryption settings (classic xref saves only); null = none.</summary>
+    /// <summary>Encryption settings; null = none.</summary>
     public Encryption? Encrypt;
 
     private static readonly byte[] Pad =
@@ -75,7 +75,9 @@ public class PdfWriter
     {
         var o = NewOutput();
         byte[] id = FileId();
-        int n = _objs.Count, osId = n + 1, xrId = n + 2, size = n + 3;
+        int n = _objs.Count, osId = n + 1, xrId = n + 2, encId = n + 3, size = Encrypt == null ? n + 3 : n + 4;
+        var (encDict, key) = Encrypt == null ? ("", null) : MakeEncryption(Encrypt, id);
+        byte[] Enc(int i, byte[] d) => key == null ? d : EncryptData(Encrypt!.Kind, key, i, d);
         var type = new int[size];
         var f2 = new long[size];
         var f3 = new int[size];
@@ -89,7 +91,7 @@ public class PdfWriter
             {
                 type[i] = 1;
                 f2[i] = o.Position;
-                WriteStream(o, i, ob.Dict!, ob.Data!);
+                WriteStream(o, i, ob.Dict!, Enc(i, ob.Data!));
             }
             else
             {
@@ -103,7 +105,13 @@ public class PdfWriter
         string h = hdr.ToString();
         type[osId] = 1;
         f2[osId] = o.Position;
-        WriteStream(o, osId, $"<< /Type /ObjStm /N {count} /First {h.Length} /Filter /FlateDecode >>", Flate(Latin1(h + body)));
+        WriteStream(o, osId, $"<< /Type /ObjStm /N {count} /First {h.Length} /Filter /FlateDecode >>", Enc(osId, Flate(Latin1(h + body))));
+        if (key != null)
+        {
+            type[encId] = 1;
+            f2[encId] = o.Position;
+            Write(o, $"{encId} 0 obj\n{encDict}\nendobj\n");
+        }
         type[xrId] = 1;
         f2[xrId] = o.Position;
         f3[0] = 65535;
@@ -115,7 +123,7 @@ public class PdfWriter
             rows[i * 7 + 5] = (byte)(f3[i] >> 8);
             rows[i * 7 + 6] = (byte)f3[i];
         }
-        WriteStream(o, xrId, $"<< /Type /XRef /Size {size} /Index [0 {size}] /W [1 4 2] /Root {rootId} 0 R /ID [{Hex(id)}{Hex(id)}] " +
+        WriteStream(o, xrId, $"<< /Type /XRef /Size {size} /Index [0 {size}] /W [1 4 2] /Root {rootId} 0 R /ID [{Hex(id)}{Hex(id)}]{(key == null ? "" : $" /Encrypt {encId} 0 R")} " +
             $"{Trailer} /Filter /FlateDecode /DecodeParms << /Predictor 12 /Columns 7 >> >>", Flate(PngPredict(rows, 7, 1, 8, 2)));
         Write(o, $"startxref\n{f2[xrId]}\n%%EOF\n");
         return o.ToArray();
@@ -201,7 +209,7 @@ public class PdfWriter
     {
         var sb = new StringBuilder();
         foreach (var ob in _objs) sb.Append(ob?.Body).Append(ob?.Dict).Append(ob?.Data?.Length).Append('|');
-        return MD5.HashData(Encoding.UTF8.GetBytes(sb.ToString()));
+        return MD5.HashData(System.Text.Encoding.UTF8.GetBytes(sb.ToString()));
     }
 
     private static MemoryStream NewOutput(bool header = true)

@@ -101,6 +101,7 @@ namespace C1.Silverlight.PdfViewer.Tests
         [InlineData("/ColorSpace /DeviceGray /BitsPerComponent 8", "00 80", 0xFF000000, 0xFF808080)]
         [InlineData("/ColorSpace [/Indexed /DeviceRGB 1 <00FF00FF0000>] /BitsPerComponent 8", "01 00", 0xFFFF0000, 0xFF00FF00)]
         [InlineData("/ColorSpace /DeviceGray /BitsPerComponent 1 /Decode [1 0]", "80", 0xFF000000, 0xFFFFFFFF)]
+        [InlineData("/ColorSpace [/Indexed /DeviceRGB 1 <FF000000FF00>] /BitsPerComponent 1", "40", 0xFFFF0000, 0xFF00FF00)]
         public void ImagesDecodeToPixels(string dict, string hex, uint first, uint second)
         {
             var e = Render(Page("q 20 0 0 10 100 100 cm /Im1 Do Q", "/XObject << /Im1 1 0 R >>", "", null,
@@ -115,13 +116,13 @@ namespace C1.Silverlight.PdfViewer.Tests
         {
             var e = Render(Page("0 0 1 rg /Im1 Do /Im3 Do", "/XObject << /Im1 1 0 R /Im3 3 0 R >>", "", null,
                 ("<< /Subtype /Image /Width 3 /Height 1 /ImageMask true /BitsPerComponent 1 >>", new byte[] { 0xA0 }),
-                ("<< /Subtype /Image /Width 2 /Height 1 /ColorSpace /DeviceGray /BitsPerComponent 8 >>", new byte[] { 255, 64 }),
+                ("<< /Subtype /Image /Width 2 /Height 1 /ColorSpace /DeviceGray /BitsPerComponent 4 >>", new byte[] { 0xF5 }),
                 ("<< /Subtype /Image /Width 2 /Height 1 /ColorSpace /DeviceRGB /BitsPerComponent 8 /SMask 2 0 R >>", new byte[6])));
             var mask = e.Children.OfType<Rectangle>().Single();
             Assert.Equal(0xFF0000FF, Argb(mask.Fill));
             Assert.Equal(new[] { 0, -16777216, 0 }, Pixels(((ImageBrush)mask.OpacityMask).ImageSource));
             var img = e.Children.OfType<Image>().Single();
-            Assert.Equal(new[] { -1, 0x40404040 }, Pixels(((ImageBrush)img.OpacityMask).ImageSource));
+            Assert.Equal(new[] { -1, 0x55555555 }, Pixels(((ImageBrush)img.OpacityMask).ImageSource));
         }
 
         [Fact]

@@ -21,6 +21,11 @@ namespace C1.Silverlight.PdfViewer.Tests
             bar = new C1PdfViewerToolbar { Viewer = viewer };
             Application.Current.RootVisual = new StackPanel { Children = { bar, viewer } };
             if (loadAfter) PluginHost.Run();
+            if (pages > 0) Load(pages, words);
+        }
+
+        void Load(int pages, string words = "")
+        {
             viewer.LoadDocument(new MemoryStream(Docs.Numbered(pages, words)));
             PluginHost.Run();
         }
@@ -50,14 +55,21 @@ namespace C1.Silverlight.PdfViewer.Tests
             Assert.Equal("5", box.Text);
         }
 
+        const string Zooms = "10%|25%|50%|75%|100%|125%|150%|200%|300%|400%";
+
+        /// <summary>Without a document the list holds the zooms alone; each document's page count decides "Two pages".</summary>
         [Theory]
-        [InlineData(1, false, "Fit width|One page|")]
-        [InlineData(3, false, "Fit width|One page|Two pages|")]
-        [InlineData(3, true, "Fit width|One page|Two pages|")]
-        public void ZoomListOffersModesThenFixedZooms(int pages, bool loadAfter, string modes)
+        [InlineData(0, 1, false, "Fit width|One page|")]
+        [InlineData(0, 3, false, "Fit width|One page|Two pages|")]
+        [InlineData(0, 3, true, "Fit width|One page|Two pages|")]
+        [InlineData(1, 3, false, "Fit width|One page|Two pages|")]
+        [InlineData(3, 1, false, "Fit width|One page|")]
+        public void ZoomListOffersModesThenFixedZooms(int before, int pages, bool loadAfter, string modes)
         {
-            Start(pages, loadAfter);
-            Assert.Equal(modes + "10%|25%|50%|75%|100%|125%|150%|200%|300%|400%", string.Join("|", bar._elementZoom.ItemTexts));
+            Start(before, loadAfter);
+            if (loadAfter) Assert.Equal(Zooms, string.Join("|", bar._elementZoom.ItemTexts));
+            Load(pages);
+            Assert.Equal(modes + Zooms, string.Join("|", bar._elementZoom.ItemTexts));
             Assert.Equal(pages > 1, bar._elementTwoPages.IsEnabled);
         }
 
