@@ -501,14 +501,9 @@ namespace C1.Silverlight.PdfViewer
         // get bytes after a stream command
         internal byte[] GetStream(BinaryReader br, Dictionary<string, object> dct)
         {
-            // skip the incomplete \r\n at the beginning of a stream
-            int c = PeekChar(br);
-            if (c == 13)
-            {
-                ReadChar(br);
-                ReadChar(br);
-            }
-            else if (c == 10)
+            // GetToken has read "stream" and the CR or LF after it: skip the LF of a CR LF
+            br.BaseStream.Position--;
+            if (ReadChar(br) == 13 && PeekChar(br) == 10)
             {
                 ReadChar(br);
             }

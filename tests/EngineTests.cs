@@ -112,6 +112,16 @@ namespace C1.Silverlight.PdfViewer.Tests
             Assert.Equal(Raw, Parse(Docs.Pages(new[] { "" }, w: w)).Objects[id].GetStreamData());
         }
 
+        // a stream's data start right after the LF or CR LF that follows "stream", whatever their first byte
+        [Theory]
+        [InlineData("\n", "\r\nAB")]
+        [InlineData("\r\n", "\nAB")]
+        public void StreamDataStartAfterTheEndOfLine(string eol, string data)
+        {
+            byte[] pdf = AppendUpdate(Docs.Numbered(1), 1, (9, "<< /Length " + data.Length + " >>\nstream" + eol + data + "\nendstream"));
+            Assert.Equal(Latin1(data), Parse(pdf).Objects[9].GetStreamData());
+        }
+
         [Theory]
         [InlineData(-1)]
         [InlineData(0)]
