@@ -6,16 +6,16 @@ namespace C1.Silverlight.PdfViewer
     {
         private List<PdfOutlineNode> _children;
 
-        internal PdfOutlineNode(PdfParser parser, int idFirst)
-            : this(parser, idFirst, new HashSet<int>())
+        internal PdfOutlineNode(PdfParser parser, int id)
+            : this(parser, id, new HashSet<int>())
         {
         }
 
-        private PdfOutlineNode(PdfParser parser, int idFirst, HashSet<int> visited)
+        private PdfOutlineNode(PdfParser parser, int id, HashSet<int> visited)
         {
-		    PdfObject = parser.Objects[idFirst];
+		    PdfObject = parser.Objects[id];
 
-            visited.Add(idFirst);
+            visited.Add(id);
             _children = new List<PdfOutlineNode>();
             var o = PdfObject.GetPdfObject("/First");
             while (o != null && !visited.Contains(o.ID))

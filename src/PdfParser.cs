@@ -68,12 +68,12 @@ namespace C1.Silverlight.PdfViewer
 
             // remove trailing zeros
             byte[] buffer = _stream.GetBuffer();
-            long count2 = _stream.Length;
-            while (count2 > 0 && buffer[count2 - 1] == 0)
+            long length = _stream.Length;
+            while (length > 0 && buffer[length - 1] == 0)
             {
-                count2--;
+                length--;
             }
-            _stream.SetLength(count2);
+            _stream.SetLength(length);
 
             // create reader around memory stream
             BinaryReader br = new BinaryReader(_stream, Encoding.Default);
@@ -690,9 +690,9 @@ namespace C1.Silverlight.PdfViewer
         private void ReadXRef(BinaryReader br)
         {
             // look for xref pointer: read a little from the end of the stream
-            long megLength = Math.Min(2000, this._stream.Length);
-            this._stream.Seek(this._stream.Length - megLength, SeekOrigin.Begin);
-            byte[] data = br.ReadBytes((int)megLength);
+            long tailLength = Math.Min(2000, this._stream.Length);
+            this._stream.Seek(this._stream.Length - tailLength, SeekOrigin.Begin);
+            byte[] data = br.ReadBytes((int)tailLength);
             string s = Encoding.Default.GetString(data, 0, data.Length).Trim();
 
             // look for the eof marker  (%%EOF)
@@ -845,7 +845,7 @@ namespace C1.Silverlight.PdfViewer
             {
                 for (int i = 0; i < index.Count / 2; i++)
                 {
-                    int objection = int.Parse(index[i * 2].ToString());
+                    int objID = int.Parse(index[i * 2].ToString());
                     int count = int.Parse(index[i * 2 + 1].ToString());
 
                     for (int j = 0; j < count; j++)
@@ -869,10 +869,10 @@ namespace C1.Silverlight.PdfViewer
                                     int offset = data[1];
                                     int generation = data[2];
                                     PdfObject item;
-                                    if (!this.Objects.TryGetValue(objection + j, out item))
+                                    if (!this.Objects.TryGetValue(objID + j, out item))
                                     {
-                                        item = new PdfObject(this, objection + j, generation);
-                                        this.Objects.Add(objection + j, item);
+                                        item = new PdfObject(this, objID + j, generation);
+                                        this.Objects.Add(objID + j, item);
                                     }
                                     if (item.Offset < 0)
                                     {
@@ -970,8 +970,7 @@ namespace C1.Silverlight.PdfViewer
             _stream.Position = 0;
             while (_stream.Position < _stream.Length - 3)
             {
-                char tch;
-                if ((tch = PdfParser.ReadChar(br)) == 'o' && (tch = PdfParser.ReadChar(br)) == 'b' && (tch = PdfParser.ReadChar(br)) == 'j')
+                if (PdfParser.ReadChar(br) == 'o' && PdfParser.ReadChar(br) == 'b' && PdfParser.ReadChar(br) == 'j')
                 {
                     long oldPosition = _stream.Position;
 
