@@ -313,7 +313,7 @@ namespace C1.Silverlight.PdfViewer
         {
             if (filter == "/FlateDecode")
             {
-                using (var ms = new System.IO.MemoryStream(data, 2, data.Length - 2))
+                using (var ms = new MemoryStream(data, 2, data.Length - 2))
                 using (var stream = new C1ZStreamReader(ms, false, false))
                 using (var ms2 = new MemoryStream())
                 {
@@ -327,7 +327,7 @@ namespace C1.Silverlight.PdfViewer
             }
             if (filter == "/LZWDecode")
             {
-                var ms = new System.IO.MemoryStream();
+                var ms = new MemoryStream();
                 var codec = new LZWDecoder();
                 codec.Decode(data, ms);
                 data = ms.ToArray();
@@ -338,7 +338,7 @@ namespace C1.Silverlight.PdfViewer
             }
             else if (filter == "/ASCII85Decode")
             {
-                data = ASCII85Decode(new System.IO.MemoryStream(data));
+                data = ASCII85Decode(new MemoryStream(data));
             }
             else if (filter == "/CCITTFaxDecode")
             {
@@ -380,10 +380,10 @@ namespace C1.Silverlight.PdfViewer
                     if (decoder.fails > 0)
                     {
                         var img2 = new byte[checked(((width + 7) / 8) * height)];
-                        int ftmp = decoder.fails;
+                        int fails = decoder.fails;
                         decoder.SetOptions(1, 2, options, 0);
                         decoder.DecodeRaw(img2, data, width, height);
-                        if (decoder.fails < ftmp)
+                        if (decoder.fails < fails)
                         {
                             img = img2;
                         }
@@ -573,36 +573,36 @@ namespace C1.Silverlight.PdfViewer
 
             public void Prepare4Key(byte[] key, int off, int len)
             {
-                int index1 = 0;
-                int index2 = 0;
-                for (int index3 = 0; index3 < 256; ++index3)
+                int keyIndex = 0;
+                int j = 0;
+                for (int i = 0; i < 256; ++i)
                 {
-                    this._state[index3] = (byte)index3;
+                    this._state[i] = (byte)i;
                 }
                 this._x = this._y = 0;
                 {
-                    for (int index3 = 0; index3 < 256; ++index3)
+                    for (int i = 0; i < 256; ++i)
                     {
-                        index2 = (int)((uint)key[index1 + off] + (uint)this._state[index3] + (uint)index2) & (int)byte.MaxValue;
-                        byte num = this._state[index3];
-                        this._state[index3] = this._state[index2];
-                        this._state[index2] = num;
-                        index1 = (index1 + 1) % len;
+                        j = (key[keyIndex + off] + this._state[i] + j) & byte.MaxValue;
+                        byte swap = this._state[i];
+                        this._state[i] = this._state[j];
+                        this._state[j] = swap;
+                        keyIndex = (keyIndex + 1) % len;
                     }
                 }
             }
 
             public void Encrypt4(byte[] dataIn, int off, int len, byte[] dataOut, int offOut)
             {
-                int num1 = len + off;
-                for (int index = off; index < num1; ++index)
+                int end = len + off;
+                for (int index = off; index < end; ++index)
                 {
-                    this._x = this._x + 1 & (int)byte.MaxValue;
-                    this._y = (int)this._state[this._x] + this._y & (int)byte.MaxValue;
-                    byte num2 = this._state[this._x];
+                    this._x = this._x + 1 & byte.MaxValue;
+                    this._y = this._state[this._x] + this._y & byte.MaxValue;
+                    byte swap = this._state[this._x];
                     this._state[this._x] = this._state[this._y];
-                    this._state[this._y] = num2;
-                    dataOut[index - off + offOut] = (byte)((uint)dataIn[index] ^ (uint)this._state[(int)((uint)this._state[this._x] + (uint)this._state[this._y] & (int)byte.MaxValue)]);
+                    this._state[this._y] = swap;
+                    dataOut[index - off + offOut] = (byte)(dataIn[index] ^ this._state[this._state[this._x] + this._state[this._y] & byte.MaxValue]);
                 }
             }
 
