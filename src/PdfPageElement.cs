@@ -556,19 +556,19 @@ namespace C1.Silverlight.PdfViewer
         {
 			if (_stack.Count > 0) 
 			{
-				string temp = _stack.Pop() as string;
+				string name = _stack.Pop() as string;
 
-				var gSatte = _page.PdfObject.GetResource("/ExtGState");
-                if (gSatte != null)
+				var extGStates = _page.PdfObject.GetResource("/ExtGState");
+                if (extGStates != null)
                 {
-                    foreach (string key in gSatte.Keys)
+                    foreach (string key in extGStates.Keys)
                     {
-                        if (key.Equals(temp))
+                        if (key.Equals(name))
                         {
-                            var dict = gSatte[temp] as Dictionary<string, object>;
+                            var dict = extGStates[name] as Dictionary<string, object>;
                             if (dict == null)
                             {
-                                var po = gSatte[temp] as PdfObject;
+                                var po = extGStates[name] as PdfObject;
                                 dict = po.Dictionary;
                             }
                             if (dict != null)
@@ -581,7 +581,7 @@ namespace C1.Silverlight.PdfViewer
                         }
                         else
                         {
-                            SetGraphicsState(key, gSatte[key]);
+                            SetGraphicsState(key, extGStates[key]);
                         }
                     }
                 }
@@ -741,7 +741,7 @@ namespace C1.Silverlight.PdfViewer
                 var p0 = _gState.Path[_gState.Path.Count - 1];
                 for (int a = 1; a <= n; a++)
                 {
-                    double t = (double)a / (double)n;
+                    double t = (double)a / n;
                     double t1 = 1 - t;
                     double x = t1 * t1 * t1 * p0.X + 3 * t * t1 * t1 * p1.X + 3 * t * t * t1 * p2.X + t * t * t * p3.X;
                     double y = t1 * t1 * t1 * p0.Y + 3 * t * t1 * t1 * p1.Y + 3 * t * t * t1 * p2.Y + t * t * t * p3.Y;
@@ -783,8 +783,7 @@ namespace C1.Silverlight.PdfViewer
                 path.Stroke = _gState.Stroke;
                 foreach (double n in _gState.StrokeDashArray)
                 {
-                    double v1 = (double)n;
-                    path.StrokeDashArray.Add(v1);
+                    path.StrokeDashArray.Add(n);
                 }
                 path.StrokeDashOffset = _gState.StrokeDashOffset;
 
@@ -882,10 +881,10 @@ namespace C1.Silverlight.PdfViewer
             {
                 return;
             }
-            var btyes = obj as byte[];
-            if (btyes != null)
+            var bytes = obj as byte[];
+            if (bytes != null)
             {
-                ShowString(_tState.GetString(btyes));
+                ShowString(_tState.GetString(bytes));
             }
             else if (_page.Parser.FastMode)
             {
@@ -930,7 +929,7 @@ namespace C1.Silverlight.PdfViewer
                         }
                         else if (double.TryParse(xs, NumberStyles.Float, CultureInfo.InvariantCulture, out n))
                         {
-                            _tState.Offset -= n / ((double)1000);
+                            _tState.Offset -= n / 1000;
                         }
                     }
                 }
@@ -943,17 +942,17 @@ namespace C1.Silverlight.PdfViewer
             {
                 if (_tState.IsVerticalEncoding())
                 {
-                    _tState.Offset += _textBlock.ActualHeight / 1000;
+                    _tState.Offset += _textBlock.ActualHeight / TextState.FontFactor;
                 }
                 else
                 {
                     try
                     {
-                        _tState.Offset += _textBlock.ActualWidth / 1000;
+                        _tState.Offset += _textBlock.ActualWidth / TextState.FontFactor;
                     }catch
                     {
                 		    _textBlock.FontSource = null;
-                            _tState.Offset += _textBlock.ActualWidth / 1000;
+                            _tState.Offset += _textBlock.ActualWidth / TextState.FontFactor;
                     }
                 }
                 _textBlock = null;
@@ -999,7 +998,7 @@ namespace C1.Silverlight.PdfViewer
             else
             {
                 _textBlock.Text = " ";
-                double emCnt = _textBlock.ActualWidth / 1000;
+                double emCnt = _textBlock.ActualWidth / TextState.FontFactor;
 
                 _textBlock.Inlines.Clear();
                 double spacesCnt = _tState.Tc / emCnt;
