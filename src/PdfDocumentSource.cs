@@ -218,10 +218,7 @@ namespace C1.Silverlight.PdfViewer
                 pageElement.ContinueLoadingCommands(TimeSpan.Zero);
                 pageElement.LoadAnnotations();
 
-                Size printableArea = e.PrintableArea;
-
-                var p = new PrintPageVisual(pageElement, printableArea);
-                e.PageVisual = p;
+                e.PageVisual = new PrintPageVisual(pageElement, e.PrintableArea);
                 e.HasMorePages = ++page < _pdfParser.Pages.Count;
             };
             doc.Print(documentName);
@@ -367,27 +364,27 @@ namespace C1.Silverlight.PdfViewer
             p = ScrollPresenter.C1TransformToVisual(pageWrapper).Transform(p);
 
             int index = GetIndexInPage(pageWrapper.PageElement, p);
-            string text = GetText(pageWrapper.PageElement, index, 100);
-            int index2;
+            string textAfter = GetText(pageWrapper.PageElement, index, 100);
+            int wordEnd;
             for (var i = 0; ; i++)
             {
-                index2 = index + i;
-                if (i == text.Length || char.IsWhiteSpace(text[i]))
+                wordEnd = index + i;
+                if (i == textAfter.Length || char.IsWhiteSpace(textAfter[i]))
                     break;
             }
-            string text2 = GetText(pageWrapper.PageElement, 0, index);
-            int index1;
+            string textBefore = GetText(pageWrapper.PageElement, 0, index);
+            int wordStart;
             for (var i = 0; ; i++)
             {
-                index1 = index - i;
-                if (i == text2.Length || char.IsWhiteSpace(text2[text2.Length - 1 - i]))
+                wordStart = index - i;
+                if (i == textBefore.Length || char.IsWhiteSpace(textBefore[textBefore.Length - 1 - i]))
                     break;
             }
-            int index0 = index1;
+            int documentStart = wordStart;
             for (int i = 0; i < _pagesWrappers.Count && _pagesWrappers[i] != pageWrapper; i++)
-                index0 += _pagesWrappers[i].Page.PageText.Length;
+                documentStart += _pagesWrappers[i].Page.PageText.Length;
 
-            Select(index0, index2 - index1);
+            Select(documentStart, wordEnd - wordStart);
         }
 
         private string GetText(PdfPageElement pageElement, int selectionStart, int selectionLength)
@@ -454,8 +451,7 @@ namespace C1.Silverlight.PdfViewer
                     if (startIndex > 0)
                     {
                         block.Text = text.Substring(0, startIndex);
-                        var size2 = GetSize(block);
-                        x0 = size2.Width;
+                        x0 = GetSize(block).Width;
                     }
                     if (endIndex < text.Length)
                     {
@@ -632,7 +628,7 @@ namespace C1.Silverlight.PdfViewer
             Rect _clip = Rect.Empty;
             public PdfPage Page { get; set; }
             public PdfPageElement PageElement { get; set; }
-            bool _addedInthisLayoutPass = false;
+            bool _addedInThisLayoutPass = false;
 
             public bool RemoveFromVisualTree { get; set; }
 
@@ -642,7 +638,7 @@ namespace C1.Silverlight.PdfViewer
 
             protected override Size ArrangeOverride(Size finalSize)
             {
-                _addedInthisLayoutPass = false;
+                _addedInThisLayoutPass = false;
                 if (LayoutClip.IsEmpty)
                 {
                     if (RemoveFromVisualTree && Content != null)
@@ -654,13 +650,13 @@ namespace C1.Silverlight.PdfViewer
                         Content = null;
                     if (Content == null && PageElement != null)
                     {
-                        _addedInthisLayoutPass = true;
+                        _addedInThisLayoutPass = true;
                         Loader.Add(this);
                     }
                     Loader.MakeFirst(this);
                 }
 
-                if (Content != null && !_addedInthisLayoutPass)
+                if (Content != null && !_addedInThisLayoutPass)
                     PageElement.Arrange(new Rect(new Point(), finalSize));
                 return finalSize;
             }
@@ -738,8 +734,8 @@ namespace C1.Silverlight.PdfViewer
             {
                 if (IsSuspended)
                     return;
-                var pagesToLoad = _pending.Where(item => !item.PageWrapper.LayoutClip.IsEmpty).FirstOrDefault();
-                if (pagesToLoad != null)
+                var pageToLoad = _pending.Where(item => !item.PageWrapper.LayoutClip.IsEmpty).FirstOrDefault();
+                if (pageToLoad != null)
                 {
                     DateTime start = DateTime.Now;
                     while (true)
@@ -747,23 +743,23 @@ namespace C1.Silverlight.PdfViewer
                         if (((DateTime.Now - start).TotalMilliseconds >= MAX_MILLISECONDS_TO_RUN))
                             break;
 
-                        switch (pagesToLoad.State)
+                        switch (pageToLoad.State)
                         {
                             case PdfPageLoadingState.Header:
-                                pagesToLoad.PageWrapper.PageElement.LoadHeader();
-                                pagesToLoad.State = PdfPageLoadingState.Commands;
+                                pageToLoad.PageWrapper.PageElement.LoadHeader();
+                                pageToLoad.State = PdfPageLoadingState.Commands;
                                 break;
                             case PdfPageLoadingState.Commands:
-                                if (pagesToLoad.PageWrapper.PageElement.ContinueLoadingCommands(TimeSpan.FromMilliseconds(MAX_MILLISECONDS_TO_RUN)))
-                                    pagesToLoad.State = PdfPageLoadingState.Annotations;
+                                if (pageToLoad.PageWrapper.PageElement.ContinueLoadingCommands(TimeSpan.FromMilliseconds(MAX_MILLISECONDS_TO_RUN)))
+                                    pageToLoad.State = PdfPageLoadingState.Annotations;
                                 break;
                             case PdfPageLoadingState.Annotations:
-                                pagesToLoad.PageWrapper.PageElement.LoadAnnotations();
-                                pagesToLoad.State = PdfPageLoadingState.Done;
-                                _pending.Remove(pagesToLoad);
-                                pagesToLoad.PageWrapper.UpdateBitmapCache(Source.Zoom);
-                                pagesToLoad.PageWrapper.IsFullyLoaded = true;
-                                pagesToLoad.PageWrapper.Content = pagesToLoad.PageWrapper.PageElement;
+                                pageToLoad.PageWrapper.PageElement.LoadAnnotations();
+                                pageToLoad.State = PdfPageLoadingState.Done;
+                                _pending.Remove(pageToLoad);
+                                pageToLoad.PageWrapper.UpdateBitmapCache(Source.Zoom);
+                                pageToLoad.PageWrapper.IsFullyLoaded = true;
+                                pageToLoad.PageWrapper.Content = pageToLoad.PageWrapper.PageElement;
                                 break;
                         }
                     }
