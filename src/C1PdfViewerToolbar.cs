@@ -108,26 +108,26 @@ namespace C1.Silverlight.PdfViewer
         {
             if (old != null)
             {
-                old.ZoomChanged -= ReportViewer_ZoomChanged;
-                old.IsFlowingChanged -= ReportViewer_IsFlowingChanged;
-                old.ViewModeChanged -= ReportViewer_ViewModeChanged;
+                old.ZoomChanged -= Viewer_ZoomChanged;
+                old.IsFlowingChanged -= Viewer_IsFlowingChanged;
+                old.ViewModeChanged -= Viewer_ViewModeChanged;
 
-                old.FindCountChanged -= ReportViewer_FindCountChanged;
-                old.FindTextChanged -= ReportViewer_FindTextChanged;
-                old.FindNumberChanged -= ReportViewer_FindNumberChanged;
+                old.FindCountChanged -= Viewer_FindCountChanged;
+                old.FindTextChanged -= Viewer_FindTextChanged;
+                old.FindNumberChanged -= Viewer_FindNumberChanged;
 
                 old.PageCountChanged -= Viewer_PageCountChanged;
             }
 
             if (Viewer != null)
             {
-                Viewer.ZoomChanged += ReportViewer_ZoomChanged;
-                Viewer.IsFlowingChanged += ReportViewer_IsFlowingChanged;
-                Viewer.ViewModeChanged += ReportViewer_ViewModeChanged;
+                Viewer.ZoomChanged += Viewer_ZoomChanged;
+                Viewer.IsFlowingChanged += Viewer_IsFlowingChanged;
+                Viewer.ViewModeChanged += Viewer_ViewModeChanged;
 
-                Viewer.FindCountChanged += ReportViewer_FindCountChanged;
-                Viewer.FindTextChanged += ReportViewer_FindTextChanged;
-                Viewer.FindNumberChanged += ReportViewer_FindNumberChanged;
+                Viewer.FindCountChanged += Viewer_FindCountChanged;
+                Viewer.FindTextChanged += Viewer_FindTextChanged;
+                Viewer.FindNumberChanged += Viewer_FindNumberChanged;
 
                 Viewer.PageCountChanged += Viewer_PageCountChanged;
 
@@ -142,33 +142,33 @@ namespace C1.Silverlight.PdfViewer
             UpdateZoomCombo();
         }
 
-        void ReportViewer_FindNumberChanged(object sender, PropertyChangedEventArgs<int> e)
+        void Viewer_FindNumberChanged(object sender, PropertyChangedEventArgs<int> e)
         {
             UpdateFindResults();
         }
 
-        void ReportViewer_FindTextChanged(object sender, PropertyChangedEventArgs<string> e)
+        void Viewer_FindTextChanged(object sender, PropertyChangedEventArgs<string> e)
         {
             UpdateFindResults();
         }
 
-        void ReportViewer_FindCountChanged(object sender, PropertyChangedEventArgs<int> e)
+        void Viewer_FindCountChanged(object sender, PropertyChangedEventArgs<int> e)
         {
             UpdateFindResults();
         }
 
-        void ReportViewer_ViewModeChanged(object sender, PropertyChangedEventArgs<ViewMode> e)
+        void Viewer_ViewModeChanged(object sender, PropertyChangedEventArgs<ViewMode> e)
         {
             UpdateZoomCombo();
             UpdateViewToggles();
         }
 
-        void ReportViewer_IsFlowingChanged(object sender, PropertyChangedEventArgs<bool> e)
+        void Viewer_IsFlowingChanged(object sender, PropertyChangedEventArgs<bool> e)
         {
             UpdateZoomCombo();
         }
 
-        void ReportViewer_ZoomChanged(object sender, PropertyChangedEventArgs<double> e)
+        void Viewer_ZoomChanged(object sender, PropertyChangedEventArgs<double> e)
         {
             UpdateZoomCombo();
         }
@@ -204,7 +204,7 @@ namespace C1.Silverlight.PdfViewer
                 object value = _elementZoom.SelectedItem;
                 if (value is double)
                 {
-                    Viewer.ViewMode = Silverlight.PdfViewer.ViewMode.Normal;
+                    Viewer.ViewMode = ViewMode.Normal;
                     Viewer.Zoom = (double)value;
                 }
                 else if (value is ViewMode)
