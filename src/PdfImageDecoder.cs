@@ -180,12 +180,12 @@ namespace C1.Silverlight.PdfViewer
                 for (int y = 0; y < height; y++)
                     for (int x = 0; x < width; x += 8)
                     {
-                        byte j8 = data[j++];
+                        byte bits = data[j++];
                         for (int b = 0; b < 8; ++b)
                         {
                             if (x + b >= width)
                                 continue;
-                            int bit = (j8 >> (7 - b)) & 1;
+                            int bit = (bits >> (7 - b)) & 1;
                             Color color = bit == 0 ? color0 : color1;
                             SetPixel(bmp, x + b, y, color);
                         }
@@ -289,7 +289,7 @@ namespace C1.Silverlight.PdfViewer
                 g = (byte)(g * (a / 255.0));
                 b = (byte)(b * (a / 255.0));
             }
-            return (int)((a << 24) | (r << 16) | (g << 8) | b);
+            return (a << 24) | (r << 16) | (g << 8) | b;
         }
 
         static ImageSource GetImageDeviceGray(PdfObject obj, int width, int height, Stream data, bool mask)

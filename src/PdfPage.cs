@@ -201,8 +201,8 @@ namespace C1.Silverlight.PdfViewer
                 {
                     break;
                 }
-                object key = Parser.GetObject(br);
-                dict[token] = key;
+                object value = Parser.GetObject(br);
+                dict[token] = value;
             }
 
             Byte[] data = null;
@@ -210,17 +210,17 @@ namespace C1.Silverlight.PdfViewer
             object filters;
             if (!dict.TryGetValue("/Filter", out filters) && !dict.TryGetValue("/F", out filters))
             {
-                object dummy;
-                if (!dict.TryGetValue("/Width", out dummy))
-                    dict.TryGetValue("/W", out dummy);
-                int w = int.Parse((string)dummy);
-                if (!dict.TryGetValue("/Height", out dummy))
-                    dict.TryGetValue("/H", out dummy);
-                int h = int.Parse((string)dummy);
+                object value;
+                if (!dict.TryGetValue("/Width", out value))
+                    dict.TryGetValue("/W", out value);
+                int w = int.Parse((string)value);
+                if (!dict.TryGetValue("/Height", out value))
+                    dict.TryGetValue("/H", out value);
+                int h = int.Parse((string)value);
                 int bpc = 8;
-                if (dict.TryGetValue("/BitsPerComponent", out dummy) || dict.TryGetValue("/BPC", out dummy))
+                if (dict.TryGetValue("/BitsPerComponent", out value) || dict.TryGetValue("/BPC", out value))
                 {
-                    bpc = int.Parse((string)dummy);
+                    bpc = int.Parse((string)value);
                 }
 
                 if (w < 0 || h < 0 || bpc < 0)

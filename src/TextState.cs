@@ -22,8 +22,7 @@ namespace C1.Silverlight.PdfViewer
 
         public TextState Clone()
         {
-            TextState ts = (TextState)MemberwiseClone();
-            return ts;
+            return (TextState)MemberwiseClone();
         }
 
         internal bool IsVerticalEncoding()
@@ -121,8 +120,7 @@ namespace C1.Silverlight.PdfViewer
             m.M22 /= FontFactor;
 
             m = Util.AppendMatrix(m, this.Tm);
-            var transform = new MatrixTransform() { Matrix = m };
-            return transform;
+            return new MatrixTransform() { Matrix = m };
         }
 
         #region Fonts
@@ -186,17 +184,17 @@ namespace C1.Silverlight.PdfViewer
 
         class EmbeddedFont
         {
-            FontSource fs;
-            FontFamily fm;
+            FontSource _fontSource;
+            FontFamily _fontFamily;
 
             static int Read16(byte[] data, int offset)
             {
-                return (((data[offset] << 8) | (data[offset + 1])));
+                return (data[offset] << 8) | data[offset + 1];
             }
 
             static int Read32(byte[] data, int offset)
             {
-                return (((Read16(data, offset) << 16) | (Read16(data, offset + 2))));
+                return (Read16(data, offset) << 16) | Read16(data, offset + 2);
             }
 
             static string ExtractFontFamily(byte[] data)
@@ -224,8 +222,7 @@ namespace C1.Silverlight.PdfViewer
                                 {
                                     if (ident == 1 && language == 1033)
                                     {
-                                        string str1 = System.Text.Encoding.BigEndianUnicode.GetString(data, offset + offset1 + offs, length);
-                                        return str1;
+                                        return System.Text.Encoding.BigEndianUnicode.GetString(data, offset + offset1 + offs, length);
                                     }
                                 }
                             }
@@ -248,7 +245,7 @@ namespace C1.Silverlight.PdfViewer
                     try
                     {
                         byte[] ff = fontFile.GetStreamData();
-                        fs = new FontSource(new MemoryStream(ff));
+                        _fontSource = new FontSource(new MemoryStream(ff));
                         string n = ExtractFontFamily(ff);
                         if (n != null)
                         {
@@ -258,13 +255,13 @@ namespace C1.Silverlight.PdfViewer
                     }
                     catch (C1.C1Zip.ZLib.ZStreamException) { }//just ignore if cannot unzip
                 }
-                fm = new FontFamily(fontName);
+                _fontFamily = new FontFamily(fontName);
             }
 
             public void Apply(TextBlock tb)
             {
-                tb.FontSource = fs;
-                tb.FontFamily = fm;
+                tb.FontSource = _fontSource;
+                tb.FontFamily = _fontFamily;
             }
         }
 
